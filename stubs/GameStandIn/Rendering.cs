@@ -59,15 +59,15 @@ namespace Verse
     public class PawnRenderer
     {
         private readonly Pawn pawn;
-        private bool graphicsInitialized;
 
         public PawnRenderer(Pawn pawn) { this.pawn = pawn; }
 
         public RotDrawMode CurRotDrawMode => RotDrawMode.Fresh;
 
-        public void EnsureGraphicsInitialized() => graphicsInitialized = true;
+        // The stand-in keeps no graphics to build or drop.
+        public void EnsureGraphicsInitialized() { }
 
-        public void SetAllGraphicsDirty() => graphicsInitialized = false;
+        public void SetAllGraphicsDirty() { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RenderPawnAt(Vector3 drawLoc, Rot4? rotOverride = null, bool neverAimWeapon = false)
