@@ -190,12 +190,18 @@ namespace Verse
 
         public bool IsOpen<T>() => Windows.OfType<T>().Any();
 
-        /// <summary>Draws every open window once, records what they drew, then drops any click left unused.</summary>
+        /// <summary>
+        /// Draws every open window once and records what they drew. A click goes to the topmost
+        /// window under it; one left unused is dropped.
+        /// </summary>
         public void WindowStackOnGUI()
         {
             Widgets.Drawn.Clear();
+            Vector2? click = Widgets.PendingClick;
+            Window target = click == null ? null : Windows.LastOrDefault(w => w.windowRect.Contains(click.Value));
             foreach (Window window in Windows.ToList())
             {
+                Widgets.PendingClick = window == target ? click : null;
                 window.WindowOnGUI();
             }
 
