@@ -187,7 +187,7 @@ namespace LimworldPawnMod.Example
 
         private static string ActivateGizmo(string label)
         {
-            Command command = Terminals.SelectMany(t => t.GetGizmos()).OfType<Command>().FirstOrDefault(c => c.defaultLabel == label);
+            Command command = Terminals.SelectMany(t => t.GetGizmos().OfType<Command>().Where(c => c.defaultLabel == label || t.ThingID + ": " + c.defaultLabel == label)).FirstOrDefault();
             if (command == null || command.disabled)
             {
                 return command == null ? "No gizmo " + label + "\n" : "Disabled: " + command.disabledReason + "\n";

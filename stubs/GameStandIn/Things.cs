@@ -84,6 +84,10 @@ namespace Verse
     {
         public ThingWithComps parent;
         public CompProperties props;
+
+        public virtual void PostExposeData()
+        {
+        }
     }
 
     public class ThingWithComps : Thing
@@ -101,6 +105,8 @@ namespace Verse
             {
                 InitializeComps();
             }
+
+            comps.ForEach(c => c.PostExposeData());
         }
 
         private void InitializeComps()
@@ -515,7 +521,12 @@ namespace RimWorld
 
     public class CompPowerTrader : ThingComp
     {
-        public bool PowerOn { get; set; }
+        private bool powerOn;
+
+        public bool PowerOn { get => powerOn; set => powerOn = value; }
+
+        /// <summary>The stand-in has no power net to work the state out after loading, so it saves it.</summary>
+        public override void PostExposeData() => Scribe_Values.Look(ref powerOn, "powerOn");
     }
 
     public class Apparel : ThingWithComps

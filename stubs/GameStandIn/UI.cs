@@ -156,11 +156,16 @@ namespace Verse
 
         public virtual void Close(bool doCloseSound = true) => Find.WindowStack.TryRemove(this, doCloseSound);
 
-        /// <summary>One frame of the window, inside its margin, as the game's window stack draws it.</summary>
+        /// <summary>One frame of the window, inside its margin, and its close X, as the game's window stack draws it.</summary>
         internal void WindowOnGUI()
         {
             GUI.BeginGroup(windowRect);
             DoWindowContents(new Rect(Margin, Margin, windowRect.width - 2f * Margin, windowRect.height - 2f * Margin));
+            if (doCloseX && Widgets.ButtonText(new Rect(windowRect.width - 30f, 4f, 26f, 26f), "X"))
+            {
+                Close();
+            }
+
             GUI.EndGroup();
         }
     }
@@ -169,9 +174,10 @@ namespace Verse
     {
         public readonly List<Window> Windows = new List<Window>();
 
-        /// <summary>Opens the window centred on a 1920 by 1080 screen.</summary>
+        /// <summary>Opens the window centred on a 1920 by 1080 screen, closing an open one of its type first.</summary>
         public void Add(Window window)
         {
+            Windows.Where(w => w.GetType() == window.GetType()).ToList().ForEach(w => TryRemove(w));
             Vector2 size = window.InitialSize;
             window.windowRect = new Rect((1920f - size.x) / 2f, (1080f - size.y) / 2f, size.x, size.y);
             Windows.Add(window);
