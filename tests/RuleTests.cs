@@ -96,8 +96,7 @@ namespace LimworldPawnMod.Tests
         [Fact]
         public void TemplateCollapsesTheAgeClampsSkillsAndFallsBackToTheRawName()
         {
-            Host.Run("gizmo " + GuildTerminal.ThingID + ": Recruitment terminal");
-            Host.Run("click Recruit");
+            RecruitAt(GuildTerminal);
 
             Pawn smith = Assert.Single(PawnsOf("LWP_Test_Smith"));
             Assert.Equal(30, smith.ageTracker.AgeBiologicalYears);
@@ -129,8 +128,7 @@ namespace LimworldPawnMod.Tests
             Assert.True(LWPRenderUtility.TryDrawIntegratedPawn(scout, parms));
             Assert.Equal(drawn, GenDraw.Drawn.Count);
 
-            Host.Run("gizmo " + GuildTerminal.ThingID + ": Recruitment terminal");
-            Host.Run("click Recruit");
+            RecruitAt(GuildTerminal);
             Pawn smith = PawnsOf("LWP_Test_Smith")[0];
             Assert.Contains(smith.ThingID + ":\n  original RenderPawnAt", Host.Run("render"));
         }

@@ -43,8 +43,11 @@ namespace LimworldPawnMod.Tests
 
         protected static Pawn[] PawnsOf(string kindDefName) => Host.Map.mapPawns.AllPawns.Where(p => p.kindDef.defName == kindDefName).ToArray();
 
-        /// <summary>Opens the first terminal's window and recruits the selected (first) template.</summary>
-        protected static string RecruitScout() => Host.Run("gizmo Recruitment terminal") + Host.Run("click Recruit");
+        /// <summary>Opens the terminal's window and recruits the selected (first) template.</summary>
+        protected static string RecruitAt(Building_LWPRecruitmentTerminal terminal) =>
+            Host.Run("gizmo " + terminal.ThingID + ": Recruitment terminal") + Host.Run("click Recruit");
+
+        protected static string RecruitScout() => RecruitAt(Terminal);
 
         protected static bool TryRecruit(Building building, string kindDefName, out string reason) =>
             LWPRecruitmentUtility.TryRecruitTemplate(building, Kind(kindDefName), out reason);
