@@ -301,8 +301,8 @@ namespace LimworldPawnMod
 
         /// <summary>
         /// When no pawn is found or no canonical can be chosen, both entries are cleared. Otherwise
-        /// the canonical entry is refreshed, the active entry becomes the longest-serving living
-        /// pawn, and each living pawn other than the canonical one is removed.
+        /// the canonical entry is refreshed, the active entry becomes the canonical pawn while it
+        /// lives, and each living pawn other than the canonical one is removed.
         /// </summary>
         private void CleanupTrackedState(string templateKey)
         {
@@ -328,10 +328,10 @@ namespace LimworldPawnMod
             }
 
             lwpCanonicalSpecialPawnsByTemplate[templateKey] = canonical;
-            // Same ranking as ChooseCanonicalPawn's first pass: most ticks since joining, ties
-            // broken by ThingID.
+            // Only the canonical pawn outlives the removal below, so no other living pawn can be
+            // the active one.
             var active = allPawns
-                .Where(pawn => pawn != null && !pawn.Dead)
+                .Where(pawn => pawn == canonical && !pawn.Dead)
                 .OrderByDescending(GetColonyTimeScore)
                 .ThenBy(pawn => pawn.ThingID)
                 .FirstOrDefault();

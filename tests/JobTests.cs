@@ -100,6 +100,13 @@ namespace LimworldPawnMod.Tests
             RecruitScout();
             Assert.Same(scout, Assert.Single(PawnsOf("LWP_Template_Scout")));
             Assert.False(scout.Dead);
+
+            // A living duplicate beside the dead original is removed, and does not block the recruit.
+            Host.Run("kill " + scout.ThingID);
+            Host.Run("spawn LWP_Template_Scout");
+            Host.SetSilver(500);
+            Assert.True(TryRecruit(Terminal, "LWP_Template_Scout", out _));
+            Assert.Same(scout, Assert.Single(PawnsOf("LWP_Template_Scout")));
         }
 
         [Fact]
@@ -140,6 +147,15 @@ namespace LimworldPawnMod.Tests
             Assert.True(LWPRecruitmentGameComponent.Instance.TryGetLivingPawn(Kind("LWP_Template_Scout"), out Pawn scout));
             Assert.Same(scout, PawnsOf("LWP_Template_Scout")[0]);
             Assert.Contains("occupied by Scout", Host.Run("gizmo Recruitment terminal"));
+
+            // The dead original stays the remembered pawn across a load, ahead of a living duplicate.
+            Host.Run("click Close");
+            Host.Run("kill " + scout.ThingID);
+            Host.Run("spawn LWP_Template_Scout");
+            Host.Run("save " + file);
+            Host.Run("load " + file);
+            Assert.True(TryRecruit(Terminal, "LWP_Template_Scout", out _));
+            Assert.Equal(scout.ThingID, Assert.Single(PawnsOf("LWP_Template_Scout")).ThingID);
         }
 
         [Fact]
