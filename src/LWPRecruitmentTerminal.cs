@@ -63,6 +63,13 @@ namespace LimworldPawnMod
         /// RegisterRecruit or when the stored pawn is no longer found.
         /// </summary>
         private Dictionary<string, Pawn> lwpCanonicalSpecialPawnsByTemplate = new Dictionary<string, Pawn>();
+        /// <summary>
+        /// Hold each dictionary's keys and pawns while loading, until the pawn references resolve.
+        /// </summary>
+        private List<string> lwpActiveTemplateKeysWorkingList;
+        private List<Pawn> lwpActivePawnsWorkingList;
+        private List<string> lwpCanonicalTemplateKeysWorkingList;
+        private List<Pawn> lwpCanonicalPawnsWorkingList;
 
         public LWPRecruitmentGameComponent(Game game)
         {
@@ -270,12 +277,16 @@ namespace LimworldPawnMod
                 ref lwpActiveSpecialPawnsByTemplate,
                 "lwpActiveSpecialPawnsByTemplate",
                 LookMode.Value,
-                LookMode.Reference);
+                LookMode.Reference,
+                ref lwpActiveTemplateKeysWorkingList,
+                ref lwpActivePawnsWorkingList);
             Scribe_Collections.Look(
                 ref lwpCanonicalSpecialPawnsByTemplate,
                 "lwpCanonicalSpecialPawnsByTemplate",
                 LookMode.Value,
-                LookMode.Reference);
+                LookMode.Reference,
+                ref lwpCanonicalTemplateKeysWorkingList,
+                ref lwpCanonicalPawnsWorkingList);
 
             // A save without these entries loads null dictionaries; resetting them keeps later
             // lookups from seeing null.

@@ -229,50 +229,52 @@ namespace Verse
             }
         }
 
-        /// <summary>Keys and values are two lists; while references resolve, both are read afresh.</summary>
+        /// <summary>
+        /// Without working lists, the keys and values read while loading are gone when references
+        /// resolve, so reference entries keep null values.
+        /// </summary>
         public static void Look<TKey, TValue>(ref Dictionary<TKey, TValue> dict, string label, LookMode keyLookMode, LookMode valueLookMode)
         {
-            List<TKey> keys = dict?.Keys.ToList();
-            List<TValue> values = dict?.Values.ToList();
-            if (Scribe.mode == LoadSaveMode.Saving)
+            List<TKey> keys = null;
+            List<TValue> values = null;
+            Look(ref dict, label, keyLookMode, valueLookMode, ref keys, ref values);
+        }
+
+        /// <summary>Keys and values are two lists, held in the working lists from loading until references resolve.</summary>
+        public static void Look<TKey, TValue>(ref Dictionary<TKey, TValue> dict, string label, LookMode keyLookMode, LookMode valueLookMode,
+            ref List<TKey> keysWorkingList, ref List<TValue> valuesWorkingList)
+        {
+            List<TKey> keys = Scribe.mode == LoadSaveMode.Saving ? dict?.Keys.ToList() : keysWorkingList;
+            List<TValue> values = Scribe.mode == LoadSaveMode.Saving ? dict?.Values.ToList() : valuesWorkingList;
+            XElement element = Scribe.mode == LoadSaveMode.Saving ? (dict == null ? null : Scribe.Write(label, null)) : Scribe.Read(label);
+            if (element == null || (Scribe.mode == LoadSaveMode.ResolvingCrossRefs && keys == null))
             {
-                if (dict != null)
+                if (Scribe.mode == LoadSaveMode.LoadingVars)
                 {
-                    Scribe.Inside(Scribe.Write(label, null), () =>
-                    {
-                        Look(ref keys, "keys", keyLookMode);
-                        Look(ref values, "values", valueLookMode);
-                    });
+                    dict = null;
+                }
+                else if (element != null && (keyLookMode == LookMode.Reference || valueLookMode == LookMode.Reference))
+                {
+                    Log.Error(label + ": a dictionary with references needs working lists to load");
                 }
 
-                return;
-            }
-
-            XElement element = Scribe.Read(label);
-            if (Scribe.mode == LoadSaveMode.LoadingVars)
-            {
-                dict = element == null ? null : new Dictionary<TKey, TValue>();
-                return;
-            }
-
-            if (element == null || dict == null)
-            {
                 return;
             }
 
             Scribe.Inside(element, () =>
             {
-                foreach (LoadSaveMode pass in new[] { LoadSaveMode.LoadingVars, LoadSaveMode.ResolvingCrossRefs })
-                {
-                    Scribe.mode = pass;
-                    Look(ref keys, "keys", keyLookMode);
-                    Look(ref values, "values", valueLookMode);
-                }
+                Look(ref keys, "keys", keyLookMode);
+                Look(ref values, "values", valueLookMode);
             });
-            dict.Clear();
-            for (int i = 0; i < keys.Count; i++)
+            keysWorkingList = keys;
+            valuesWorkingList = values;
+            if (Scribe.mode != LoadSaveMode.Saving)
             {
-                dict[keys[i]] = values[i];
+                dict = new Dictionary<TKey, TValue>();
+                for (int i = 0; i < keys.Count; i++)
+                {
+                    dict[keys[i]] = values[i];
+                }
             }
         }
 
