@@ -258,13 +258,13 @@ namespace LimworldPawnMod
         /// </summary>
         public void CleanupTrackedState()
         {
-            var templateKeys = DefDatabase<PawnKindDef>.AllDefsListForReading
+            var integratedKinds = DefDatabase<PawnKindDef>.AllDefsListForReading
                 .Where(LWPRenderUtility.IsIntegratedPawnKind)
                 .ToList();
 
-            for (var i = 0; i < templateKeys.Count; i++)
+            for (var i = 0; i < integratedKinds.Count; i++)
             {
-                CleanupTrackedState(GetTemplateKey(templateKeys[i]));
+                CleanupTrackedState(GetTemplateKey(integratedKinds[i]));
             }
         }
 
