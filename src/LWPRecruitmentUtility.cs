@@ -50,10 +50,10 @@ namespace LimworldPawnMod
         /// </summary>
         public static int GetSilverCost(PawnKindDef kindDef)
         {
-            LWPRecruitTemplateDefExtension templateDef = LWPRenderUtility.GetTemplateExtension(kindDef);
-            if (templateDef != null)
+            LWPRecruitTemplateDefExtension templateExtension = LWPRenderUtility.GetTemplateExtension(kindDef);
+            if (templateExtension != null)
             {
-                return Mathf.Max(1, templateDef.silverCost);
+                return Mathf.Max(1, templateExtension.silverCost);
             }
 
             if (kindDef?.race == null)
@@ -189,8 +189,8 @@ namespace LimworldPawnMod
                 return;
             }
 
-            LWPRecruitTemplateDefExtension templateDef = LWPRenderUtility.GetTemplateExtension(kindDef);
-            if (templateDef == null)
+            LWPRecruitTemplateDefExtension templateExtension = LWPRenderUtility.GetTemplateExtension(kindDef);
+            if (templateExtension == null)
             {
                 // NameTriple.FromString parses the label into the pawn's name.
                 if (!kindDef.label.NullOrEmpty())
@@ -201,7 +201,7 @@ namespace LimworldPawnMod
                 return;
             }
 
-            string fixedName = GetTranslatedFixedName(kindDef, templateDef);
+            string fixedName = GetTranslatedFixedName(kindDef, templateExtension);
             if (!fixedName.NullOrEmpty())
             {
                 pawn.Name = NameTriple.FromString(fixedName);
@@ -213,24 +213,24 @@ namespace LimworldPawnMod
 
             if (pawn.story != null)
             {
-                if (templateDef.childhoodBackstory != null)
+                if (templateExtension.childhoodBackstory != null)
                 {
-                    pawn.story.Childhood = templateDef.childhoodBackstory;
+                    pawn.story.Childhood = templateExtension.childhoodBackstory;
                 }
 
-                if (templateDef.adulthoodBackstory != null)
+                if (templateExtension.adulthoodBackstory != null)
                 {
-                    pawn.story.Adulthood = templateDef.adulthoodBackstory;
+                    pawn.story.Adulthood = templateExtension.adulthoodBackstory;
                 }
             }
 
-            ApplyFixedAge(pawn, templateDef);
+            ApplyFixedAge(pawn, templateExtension);
 
-            if (pawn.skills != null && templateDef.fixedSkills != null)
+            if (pawn.skills != null && templateExtension.fixedSkills != null)
             {
-                for (int i = 0; i < templateDef.fixedSkills.Count; i++)
+                for (int i = 0; i < templateExtension.fixedSkills.Count; i++)
                 {
-                    LWPRecruitTemplateSkillEntry entry = templateDef.fixedSkills[i];
+                    LWPRecruitTemplateSkillEntry entry = templateExtension.fixedSkills[i];
                     if (entry?.skill != null)
                     {
                         SkillRecord skill = pawn.skills.GetSkill(entry.skill);
@@ -258,8 +258,8 @@ namespace LimworldPawnMod
         /// </summary>
         public static string GetTemplateDisplayName(PawnKindDef kindDef)
         {
-            LWPRecruitTemplateDefExtension templateDef = LWPRenderUtility.GetTemplateExtension(kindDef);
-            string fixedName = GetTranslatedFixedName(kindDef, templateDef);
+            LWPRecruitTemplateDefExtension templateExtension = LWPRenderUtility.GetTemplateExtension(kindDef);
+            string fixedName = GetTranslatedFixedName(kindDef, templateExtension);
             if (!fixedName.NullOrEmpty())
             {
                 return fixedName;
