@@ -81,7 +81,7 @@ namespace LimworldPawnMod
             // The weapon is positioned from the matrix translation alone, without the graphic's
             // per-facing offset that the body uses.
             Vector3 rootLoc = parms.matrix.MultiplyPoint3x4(Vector3.zero);
-            Vector3 drawLoc = parms.matrix.MultiplyPoint3x4(Vector3.zero) + graphic.DrawOffset(facing);
+            Vector3 drawLoc = rootLoc + graphic.DrawOffset(facing);
             Quaternion quat = parms.matrix.rotation * graphic.QuatFromRot(facing);
             Material material = GetIntegratedMaterial(graphic, facing, pawn);
 
