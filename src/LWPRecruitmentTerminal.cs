@@ -343,8 +343,6 @@ namespace LimworldPawnMod
             // the active one.
             var active = allPawns
                 .Where(pawn => pawn == canonical && !pawn.Dead)
-                .OrderByDescending(GetColonyTimeScore)
-                .ThenBy(pawn => pawn.ThingID)
                 .FirstOrDefault();
             if (active != null)
             {
