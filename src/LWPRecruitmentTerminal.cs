@@ -341,9 +341,7 @@ namespace LimworldPawnMod
             lwpCanonicalSpecialPawnsByTemplate[templateKey] = canonical;
             // Only the canonical pawn outlives the removal below, so no other living pawn can be
             // the active one.
-            var active = allPawns
-                .Where(pawn => pawn == canonical && !pawn.Dead)
-                .FirstOrDefault();
+            var active = canonical.Dead ? null : canonical;
             if (active != null)
             {
                 lwpActiveSpecialPawnsByTemplate[templateKey] = active;
